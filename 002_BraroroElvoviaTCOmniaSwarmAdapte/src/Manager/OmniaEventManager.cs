@@ -5,7 +5,6 @@ using Braroro.Elvovia.TC.Libs.Abstractions.Mapping;
 using Braroro.Elvovia.TC.Omnia.OmniaServerGateway.Events;
 using Braroro.Elvovia.TC.Omnia.SwarmAdapter.Models;
 using Braroro.Elvovia.TC.Omnia.SwarmAdapter.Exceptions;
-using Braroro.Elvovia.TC.Libs.Abstractions.Reflection;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -18,7 +18,7 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Utilities {
             return roundedTime;
         }
 
-        public static DateTime RoundUpDate(DateTime time, int timePeriod) {
+        public static DateTime RoundUpDate(this DateTime time, int timePeriod) {
             return time.RoundUpToPeriod(timePeriod);
         }
 
