@@ -9,12 +9,16 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Data
     /// </summary>
     public class SwarmContext : DbContext
     {
+        private static readonly object createLock = new object();
         private readonly string connectionString;
 
         public SwarmContext(string connectionString)
         {
             this.connectionString = connectionString;
-            Database.EnsureCreated();
+            lock (createLock)
+            {
+                Database.EnsureCreated();
+            }
         }
 
         public DbSet<Measure> Measures { get; set; }
