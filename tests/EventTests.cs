@@ -1,0 +1,118 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Braroro.Elvovia.Libs.DependencyInjection;
+using Braroro.Elvovia.Libs.Serialization;
+using Braroro.Elvovia.TC.Libs.Abstractions.Mapping;
+using Braroro.Elvovia.TC.Omnia.OmniaServerGateway.Events;
+using Braroro.Elvovia.TC.Omnia.SwarmAdapter.Config;
+using Braroro.Elvovia.TC.Omnia.SwarmAdapter.Data;
+using Braroro.Elvovia.TC.Omnia.SwarmAdapter.Data.Model;
+using Braroro.Elvovia.TC.Omnia.SwarmAdapter.Dto;
+using Braroro.Elvovia.TC.Omnia.SwarmAdapter.Dto.EventDtos;
+using Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    [Collection("Adapter")]
+    public class EventTests
+    {
+        private readonly AdapterFixture fixture;
+
+        public EventTests(AdapterFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        [Fact]
+        public async Task SwarmEventManager_SendsTheEventAndItsEndThenDropsIt()
+        {
+            var manager = fixture.Resolve<ISwarmEventManager>();
+            var start = new DateTime(2026, 1, 2, 8, 0, 0, DateTimeKind.Utc);
+
+            await manager.ReceiveEvent(new EventDto { GUID = "s6-roi", Description = "s6 zone", NodeID = "node-1", State = State.Occupied, Timestamp = start });
+
+            var code = Stored("s6-roi").EventCode;
+            Assert.NotNull(code);
+            var created = Assert.Single(AdapterFixture.Requests("POST /events/ [{\"EventCode\":null,\"Description\":\"s6 zone\""));
+            Assert.Contains("\"Category\":{\"Type\":{\"Id\":1},\"Subtype\":{\"Id\":2}},\"Classification\":{\"Id\":\"3\"},\"StartTime\":{\"Value\":\"2026-01-02T08:00:00Z\"}", created);
+            Assert.Contains("\"coordinates\":[9.19,45.4642]", created);
+            Assert.Contains("\"EventType\":94", Assert.Single(AdapterFixture.Requests("POST /denm {\"EventId\":\"s6-roi\"")));
+
+            await manager.ReceiveEvent(new EventDto { GUID = "s6-roi", Description = "s6 zone", NodeID = "node-1", State = State.Vacant, Timestamp = start.AddMinutes(5) });
+
+            Assert.Contains("\"EndTime\":{\"Value\":\"2026-01-02T08:05:00Z\"}", Assert.Single(AdapterFixture.Requests($"[{{\"EventCode\":\"{code}\"")));
+            Assert.Contains("\"EndEventTime\":\"2026-01-02T08:05:00.000Z\"", AdapterFixture.Requests("POST /denm {\"EventId\":\"s6-roi\"").Last());
+            await manager.SyncEvents();
+            Assert.Null(Stored("s6-roi"));
+        }
+
+        [Fact]
+        public async Task SwarmEventManager_SendsNothingForANodeWithoutItem()
+        {
+            await fixture.Resolve<ISwarmEventManager>().ReceiveEvent(new EventDto { GUID = "s6-none", Description = "s6 nowhere", NodeID = "node-unknown", State = State.Occupied, Timestamp = DateTime.UtcNow });
+
+            Assert.Empty(AdapterFixture.Requests("s6 nowhere"));
+            Assert.Empty(AdapterFixture.Requests("s6-none"));
+            Assert.False(Stored("s6-none").IsSent);
+        }
+
+        [Fact]
+        public async Task SyncEvents_DropsAnEventTheServerNoLongerHas()
+        {
+            using (var context = new SwarmContext(fixture.Resolve<ISwarmConfig>().SqliteConnectionString))
+            {
+                context.SwarmEvents.Add(new SwarmEvent { GUID = "s6-gone", Description = "gone", NodeID = "node-1", EventCode = "EVTGONE", IsSent = true, IsSentDenm = true, Type = 1, SubType = 2, Severity = 3 });
+                await context.SaveChangesAsync();
+            }
+
+            await fixture.Resolve<ISwarmEventManager>().SyncEvents();
+
+            Assert.Null(Stored("s6-gone"));
+            Assert.Single(AdapterFixture.Requests("GET /events/EVTGONE"));
+        }
+
+        [Fact]
+        public void DenmEventManager_TellsWhichAnswersEndTheRetries()
+        {
+            using var responder = new Responder("http://127.0.0.1:5091/denm/");
+            var manager = new DenmEventManager(fixture.Resolve<ISwarmConfig>(), fixture.Resolve<IMapperResolver>(), fixture.Resolve<IJsonSerializer>(), fixture.Resolve<IDependencyResolver>(),
+                new DenmRestClientConfig { BaseAddress = "http://127.0.0.1:5091/denm/", Timeout = 5 });
+            var swarmEvent = new SwarmEvent { GUID = "s6-denm", StartTime = DateTime.UtcNow, Cause = 94, SubCause = 0, X = 9.19, Y = 45.46 };
+
+            foreach (var (status, body, done) in new[] { (201, "", true), (400, "{\"Statustype\":3,\"Message\":\"bad\"}", true), (504, "{\"Statustype\":4}", false), (500, "oops", false) })
+            {
+                responder.Status = status;
+                responder.Body = body;
+                Assert.Equal(done, manager.SendEvent(swarmEvent));
+            }
+
+            Assert.False(manager.SendEvent(new SwarmEvent { GUID = "s6-denm" }));
+        }
+
+        [Fact]
+        public void OmniaEventManager_SendsOnlyWhatTheServerAccepts()
+        {
+            using var responder = new Responder("http://127.0.0.1:5092/events/");
+            var manager = new OmniaEventManager(fixture.Resolve<IMapperResolver>(), new EventRestClient(new EventRestClientConfig { EventsUrl = "http://127.0.0.1:5092/events/" }));
+            var swarmEvent = new SwarmEvent { GUID = "s6-omnia", Description = "zone", NodeID = "node-1", StartTime = DateTime.UtcNow, Type = 1, SubType = 2, Severity = 3, X = 9.19, Y = 45.46 };
+
+            responder.Body = "[{\"EvtCode\":\"EVT1\",\"EvtTitle\":\"zone\",\"Errors\":[]}]";
+            Assert.Equal((true, "EVT1"), (manager.SendEvent(swarmEvent).IsSent, manager.SendEvent(swarmEvent).EventCode));
+
+            responder.Body = "[{\"EvtCode\":\"\",\"Errors\":[\"Unknown category\"]}]";
+            Assert.False(manager.SendEvent(swarmEvent).IsSent);
+
+            responder.Status = 400;
+            responder.Body = "invalid event";
+            Assert.False(manager.SendEvent(swarmEvent).IsSent);
+        }
+
+        private SwarmEvent Stored(string guid)
+        {
+            using var context = new SwarmContext(fixture.Resolve<ISwarmConfig>().SqliteConnectionString);
+            return context.SwarmEvents.Find(guid);
+        }
+    }
+}
