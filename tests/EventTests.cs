@@ -42,7 +42,8 @@ namespace BackEnd.Tests
 
             await manager.ReceiveEvent(new EventDto { GUID = "s6-roi", Description = "s6 zone", NodeID = "node-1", State = State.Vacant, Timestamp = start.AddMinutes(5) });
 
-            Assert.Contains("\"EndTime\":{\"Value\":\"2026-01-02T08:05:00Z\"}", Assert.Single(AdapterFixture.Requests($"[{{\"EventCode\":\"{code}\"")));
+            var update = Assert.Single(AdapterFixture.Requests($"[{{\"EventCode\":\"{code}\""));
+            Assert.Contains("\"StartTime\":{\"Value\":\"2026-01-02T08:00:00Z\"},\"EndTime\":{\"Value\":\"2026-01-02T08:05:00Z\"}", update);
             Assert.Contains("\"EndEventTime\":\"2026-01-02T08:05:00.000Z\"", AdapterFixture.Requests("POST /denm {\"EventId\":\"s6-roi\"").Last());
             await manager.SyncEvents();
             Assert.Null(Stored("s6-roi"));

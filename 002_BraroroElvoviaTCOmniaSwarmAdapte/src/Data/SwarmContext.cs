@@ -1,5 +1,7 @@
 using Braroro.Elvovia.TC.Omnia.SwarmAdapter.Data.Model;
+using System;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Data
 {
@@ -27,6 +29,17 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Data
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
             optionsBuilder.UseSqlite(connectionString);
+        }
+
+        /// <summary>
+        /// SQLite keeps no DateTimeKind; event times are UTC, so they are read back as UTC.
+        /// </summary>
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            var utc = new ValueConverter<DateTime, DateTime>(v => v, v => DateTime.SpecifyKind(v, DateTimeKind.Utc));
+            modelBuilder.Entity<SwarmEvent>().Property(e => e.StartTime).HasConversion(utc);
+            modelBuilder.Entity<SwarmEvent>().Property(e => e.EndTime).HasConversion(utc);
+            modelBuilder.Entity<SwarmEvent>().Property(e => e.UpdateTime).HasConversion(utc);
         }
     }
 }
