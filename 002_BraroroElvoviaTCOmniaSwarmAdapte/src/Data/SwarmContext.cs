@@ -1,5 +1,6 @@
 using Braroro.Elvovia.TC.Omnia.SwarmAdapter.Data.Model;
 using System;
+using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
@@ -11,15 +12,19 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Data
     /// </summary>
     public class SwarmContext : DbContext
     {
-        private static readonly object createLock = new object();
+        private static readonly HashSet<string> createdStores = new HashSet<string>();
         private readonly string connectionString;
 
         public SwarmContext(string connectionString)
         {
             this.connectionString = connectionString;
-            lock (createLock)
+            lock (createdStores)
             {
-                Database.EnsureCreated();
+                if (!createdStores.Contains(connectionString))
+                {
+                    Database.EnsureCreated();
+                    createdStores.Add(connectionString);
+                }
             }
         }
 
