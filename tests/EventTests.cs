@@ -50,6 +50,43 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public async Task SwarmEventManager_OpensANewEventWhenAnEndedRegionIsOccupiedAgain()
+        {
+            var manager = fixture.Resolve<ISwarmEventManager>();
+            var start = new DateTime(2026, 1, 2, 9, 0, 0, DateTimeKind.Utc);
+
+            await manager.ReceiveEvent(new EventDto { GUID = "s6-again", Description = "s6 again", NodeID = "node-1", State = State.Occupied, Timestamp = start });
+            var first = Stored("s6-again").EventCode;
+            await manager.ReceiveEvent(new EventDto { GUID = "s6-again", Description = "s6 again", NodeID = "node-1", State = State.Vacant, Timestamp = start.AddSeconds(2) });
+            await manager.ReceiveEvent(new EventDto { GUID = "s6-again", Description = "s6 again", NodeID = "node-1", State = State.Occupied, Timestamp = start.AddSeconds(4) });
+            await manager.ReceiveEvent(new EventDto { GUID = "s6-again", Description = "s6 again", NodeID = "node-1", State = State.Occupied, Timestamp = start.AddSeconds(6) });
+
+            Assert.Equal(2, AdapterFixture.Requests("POST /events/ [{\"EventCode\":null,\"Description\":\"s6 again\"").Count);
+            Assert.Equal(3, AdapterFixture.Requests("POST /denm {\"EventId\":\"s6-again\"").Count);
+            var stored = Stored("s6-again");
+            Assert.Null(stored.EndTime);
+            Assert.Equal(start.AddSeconds(4), stored.StartTime);
+            Assert.NotEqual(first, stored.EventCode);
+            Assert.True(stored.IsSent && stored.IsSentDenm);
+        }
+
+        [Fact]
+        public async Task SyncEvents_DeliversAnEventStoredWhileTheServerWasDown()
+        {
+            using (var context = new SwarmContext(fixture.Resolve<ISwarmConfig>().SqliteConnectionString))
+            {
+                context.SwarmEvents.Add(new SwarmEvent { GUID = "s6-late", Description = "s6 late", NodeID = "node-1", StartTime = DateTime.UtcNow, UpdateTime = DateTime.UtcNow, X = 9.19, Y = 45.46, Type = 1, SubType = 2, Severity = 3, Cause = 94, SubCause = 0 });
+                await context.SaveChangesAsync();
+            }
+
+            await fixture.Resolve<ISwarmEventManager>().SyncEvents();
+
+            Assert.Single(AdapterFixture.Requests("POST /events/ [{\"EventCode\":null,\"Description\":\"s6 late\""));
+            Assert.Single(AdapterFixture.Requests("POST /denm {\"EventId\":\"s6-late\""));
+            Assert.True(Stored("s6-late").IsSent && Stored("s6-late").IsSentDenm);
+        }
+
+        [Fact]
         public async Task SwarmEventManager_SendsNothingForANodeWithoutItem()
         {
             await fixture.Resolve<ISwarmEventManager>().ReceiveEvent(new EventDto { GUID = "s6-none", Description = "s6 nowhere", NodeID = "node-unknown", State = State.Occupied, Timestamp = DateTime.UtcNow });

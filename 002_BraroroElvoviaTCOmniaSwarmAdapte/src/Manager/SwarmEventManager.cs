@@ -12,8 +12,8 @@ using Braroro.Elvovia.TC.Omnia.SwarmAdapter.Dto.EventDtos;
 namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
 {
     /// <summary>
-    /// Keeps one open event per region in the local store: an occupied region opens it, a vacant
-    /// one ends it. Each change is sent to Omnia and to DENM, and the event stays stored until both
+    /// Keeps one event per region in the local store: an occupied region opens it, in place of an
+    /// ended one, and a vacant one ends it. Each change is sent to Omnia and to DENM, and the event stays stored until both
     /// have its last change; SyncEvents resends what was not delivered.
     /// </summary>
     public class SwarmEventManager : ISwarmEventManager
@@ -40,7 +40,11 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
                 using (var context = new SwarmContext(this.swarmConfig.SqliteConnectionString))
                 {
                     var swarmEvent = await context.SwarmEvents.FindAsync(eventDto.GUID);
-                    if (eventDto.State == State.Occupied && swarmEvent == null)
+                    if (eventDto.State == State.Occupied && swarmEvent?.EndTime != null)
+                    {
+                        context.Entry(swarmEvent).CurrentValues.SetValues(this.NewSwarmEvent(eventDto));
+                    }
+                    else if (eventDto.State == State.Occupied && swarmEvent == null)
                     {
                         swarmEvent = this.NewSwarmEvent(eventDto);
                         context.SwarmEvents.Add(swarmEvent);
