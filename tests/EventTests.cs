@@ -83,7 +83,8 @@ namespace BackEnd.Tests
 
             Assert.Single(AdapterFixture.Requests("POST /events/ [{\"EventCode\":null,\"Description\":\"s6 late\""));
             Assert.Single(AdapterFixture.Requests("POST /denm {\"EventId\":\"s6-late\""));
-            Assert.True(Stored("s6-late").IsSent && Stored("s6-late").IsSentDenm);
+            var stored = Stored("s6-late");
+            Assert.True(stored.IsSent && stored.IsSentDenm);
         }
 
         [Fact]
