@@ -127,7 +127,8 @@ namespace BackEnd.Tests
                 Assert.Equal(done, manager.SendEvent(swarmEvent));
             }
 
-            Assert.False(manager.SendEvent(new SwarmEvent { GUID = "s6-denm" }));
+            // An event that fails validation is not sent, and not retried.
+            Assert.True(manager.SendEvent(new SwarmEvent { GUID = "s6-denm" }));
         }
 
         [Fact]

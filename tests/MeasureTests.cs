@@ -130,14 +130,38 @@ namespace BackEnd.Tests
         public void ManageStatus_PostsTheFirstStatusAndThenOnlyFlips()
         {
             var manageStatus = fixture.Resolve<IManageStatus>();
-
-            foreach (var isUp in new[] { true, true, false, false, true })
+            var config = fixture.Resolve<ISwarmConfig>();
+            var token = config.OmniaRestToken;
+            try
             {
-                manageStatus.InsertOrUpdateDetectorStatus("s4-detector", isUp);
+                config.OmniaRestToken = "s4-token";
+                foreach (var isUp in new[] { true, true, false, false, true })
+                {
+                    manageStatus.InsertOrUpdateDetectorStatus("s4-detector", isUp);
+                }
+            }
+            finally
+            {
+                config.OmniaRestToken = token;
             }
 
-            var posted = AdapterFixture.Requests("status?guid=s4-detector").Select(r => r.Contains("\"UP\"") ? "UP" : "DOWN");
+            var posted = AdapterFixture.Requests("status?guid=s4-detector&token=s4-token").Select(r => r.Contains("\"UP\"") ? "UP" : "DOWN");
             Assert.Equal(new[] { "UP", "DOWN", "UP" }, posted);
+        }
+
+        [Fact]
+        public void ManageClass_KeepsTheClassesOfEachParameterApart()
+        {
+            var subSystemId = fixture.Resolve<IManageSubSystem>().GetOrAddSubSystem().SubSystemID;
+            var daoClass = fixture.Resolve<IDAOClass>();
+            var manageClass = new ManageClass(daoClass);
+            manageClass.GetOrAddMeasureClass(100, "Cars", subSystemId);
+            manageClass.GetOrAddMeasureClass(100, "Vans", subSystemId);
+            Assert.True(daoClass.InsertMeasureClass(200, "Bikes", 1));
+
+            Assert.Equal(200, manageClass.GetOrAddParameterClass(200, subSystemId).ParameterID);
+            // Numbered after the stored class of its own parameter.
+            Assert.Equal(2, manageClass.GetOrAddMeasureClass(200, "Trucks", subSystemId).ProgressID);
         }
 
         [Fact]

@@ -11,6 +11,7 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Config
         string DetectionUnitType { get; set; }
         string DetectorType { get; set; }
         string OmniaRestEndpoint { get; set; }
+        string OmniaRestToken { get; set; }
         string SqliteConnectionString { get; set; }
         string SubSystemUid { get; set; }
         string SubSystemName { get; set; }

@@ -7,6 +7,7 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Config
         public string DetectionUnitType { get; set; }
         public string DetectorType { get; set; }
         public string OmniaRestEndpoint { get; set; }
+        public string OmniaRestToken { get; set; }
         public string SqliteConnectionString { get; set; }
         public string SubSystemUid { get; set; }
         public string SubSystemName { get; set; }

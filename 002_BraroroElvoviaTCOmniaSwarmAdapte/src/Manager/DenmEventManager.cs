@@ -60,6 +60,12 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
                 {
                     returnValue = SendEventToDenm(swarmEvent, eventDenm);
                 }
+                else
+                {
+                    // An event that cannot be mapped or validated is dropped: a retry would fail
+                    // the same way.
+                    returnValue = true;
+                }
             }
             catch (TimeoutException ex)
             {
@@ -91,7 +97,7 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
 
         /// <summary>
         /// Returns null when the event cannot be mapped or fails validation; SendEvent then returns
-        /// false without contacting the service.
+        /// true without contacting the service.
         /// </summary>
         private EventDenm? MapSwarmEventToEventDenm(SwarmEvent swarmEvent)
         {

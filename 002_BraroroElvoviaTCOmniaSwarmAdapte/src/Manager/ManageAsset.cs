@@ -34,11 +34,11 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
 
         public List<DetectionUnit> GetDetectionUnits(int subSystemID)
         {
-            // The emptiness check is made outside the lock, so two callers can both reach the
-            // load. The second one then appends to a cache that is already filled.
-            if (detectionUnits == null || detectionUnits.Count == 0)
+            // The emptiness check is made inside the lock, so a caller that waited for another
+            // one's load finds the cache filled and does not load it again.
+            lock (myLock)
             {
-                lock (myLock)
+                if (detectionUnits == null || detectionUnits.Count == 0)
                 {
                     try
                     {
@@ -77,13 +77,15 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
                     catch (Exception ex)
                     {
                         Logger.Warn($"Error on GetDetectionUnits. SubSystemID: {subSystemID}", ex);
+                        // A load that failed partway is dropped, so the next call loads again.
+                        detectionUnits = new List<DetectionUnit>();
                     }
                 }
-            }
 
-            // A copy is returned so callers cannot change the cache, but the units inside are the
-            // same objects.
-            return detectionUnits.ToList();
+                // A copy is returned so callers cannot change the cache, but the units inside are the
+                // same objects.
+                return detectionUnits.ToList();
+            }
         }
 
         /// <summary>

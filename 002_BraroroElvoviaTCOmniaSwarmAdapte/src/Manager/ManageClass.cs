@@ -89,11 +89,11 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
       {
         try
         {
-          // The class list loads once, for the first parameterID seen; later calls with another
-          // parameterID do not reload it.
-          if (measureClasses.Count == 0)
+          // The classes of a parameter load once, when none of them is cached yet; another
+          // parameterID loads its own classes beside them.
+          if (!measureClasses.Any(x => x.ParameterID == parameterID))
           {
-            measureClasses = daoClass.SelectMeasureClasses(parameterID);
+            measureClasses.AddRange(daoClass.SelectMeasureClasses(parameterID));
           }
 
           // Description.Equals is case-sensitive and throws if a cached Description is null, which
@@ -107,9 +107,9 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
             {
               Logger.Debug($"Insert new Class. Description: {description} - ParameterID: {parameterID}");
 
-              // Progress numbers follow the cached classes: with ProgressIDs 1, 2 and 5 the new
-              // class gets 6; with none cached it gets 1.
-              var progressID = measureClasses.Any() ? measureClasses.Max(x => x.ProgressID) + 1 : 1;
+              // Progress numbers follow the cached classes of the same parameter: with ProgressIDs
+              // 1, 2 and 5 the new class gets 6; with none cached it gets 1.
+              var progressID = measureClasses.Where(x => x.ParameterID == parameterID).Select(x => x.ProgressID).DefaultIfEmpty(0).Max() + 1;
               if (daoClass.InsertMeasureClass(parameterID, description, progressID))
               {
                 result = daoClass.SelectMeasureClass(parameterID, description);
@@ -143,9 +143,9 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
       {
         try
         {
-          // Once set, the parameter is returned for every later call, whatever parameterID and
-          // subSystemID are passed.
-          if (parameterClass == null)
+          // The cached parameter is read again when another parameterID or subSystemID is asked
+          // for.
+          if (parameterClass == null || parameterClass.ParameterID != parameterID || parameterClass.SubSystemID != subSystemID)
           {
             // Reads again after the insert so the cached object is the stored row, not one built
             // here.
@@ -178,8 +178,11 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
     {
       try
       {
-        // Returns a copy so callers cannot change the cache, but it is taken without the lock.
-        return measureClasses.ToList();
+        // Returns a copy so callers cannot change the cache, taken under the lock that guards it.
+        lock (parameterClassLock)
+        {
+          return measureClasses.ToList();
+        }
       }
       catch (Exception e)
       {

@@ -51,15 +51,18 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
         {
             try
             {
-                // This lookup runs outside the lock, so two calls for the same new GUID can both
-                // take the insert path and add duplicate entries.
-                if (detectorStatusList.Any(x => x.GUID == detectorGuid))
+                // The lookup and the insert run under the lock, so two calls for the same new GUID
+                // cannot both take the insert path and add duplicate entries.
+                lock (statusLock)
                 {
-                    UpdateDetectorStatus(detectorGuid, isUp);
-                }
-                else
-                {
-                    InsertNewAssetStatus(detectorGuid, isUp, AssetType.Detector);
+                    if (detectorStatusList.Any(x => x.GUID == detectorGuid))
+                    {
+                        UpdateDetectorStatus(detectorGuid, isUp);
+                    }
+                    else
+                    {
+                        InsertNewAssetStatus(detectorGuid, isUp, AssetType.Detector);
+                    }
                 }
             }
             catch (Exception ex)
@@ -72,13 +75,16 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
         {
             try
             {
-                if (detectionUnitStatusList.Any(x => x.GUID == detectionUnitGuid))
+                lock (statusLock)
                 {
-                    UpdateDetectionUnitStatus(detectionUnitGuid, isUp);
-                }
-                else
-                {
-                    InsertNewAssetStatus(detectionUnitGuid, isUp, AssetType.DetectionUnit);
+                    if (detectionUnitStatusList.Any(x => x.GUID == detectionUnitGuid))
+                    {
+                        UpdateDetectionUnitStatus(detectionUnitGuid, isUp);
+                    }
+                    else
+                    {
+                        InsertNewAssetStatus(detectionUnitGuid, isUp, AssetType.DetectionUnit);
+                    }
                 }
             }
             catch (Exception ex)
@@ -91,8 +97,7 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
         {
             Logger.Debug($@"Receive new status. AssetType: {assetType} - assetGuid ""{assetGuid}"" - Is up: {isUp}");
 
-            // The post runs before the lock is taken, so a slow asset service does not hold up
-            // updates for other assets.
+            // The post runs under the lock its caller holds, like the posts of the update methods.
             OmniaStatus omniaStatus = InsertAssetOmniaStatus(assetGuid, isUp, assetType);
             lock (statusLock)
             {
@@ -203,7 +208,7 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
 
         /// <summary>
         /// This blocks the calling thread until the post completes, and it runs while statusLock is
-        /// held when called from an update method.
+        /// held.
         /// </summary>
         private OmniaStatus InsertAssetOmniaStatus(string detectorGuid, bool isUp, AssetType assetType)
         {

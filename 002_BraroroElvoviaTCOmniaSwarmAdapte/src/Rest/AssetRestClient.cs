@@ -44,11 +44,11 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Rest
                     // The relative path has no leading "/", so it is appended under the base. For
                     // example, an endpoint ending in "api/" with guid "g1" gives
                     // ".../api/detectionunits/g1/measures".
-                    var response = await client.PostAsync($"{guid}/measures?token=123", content);
+                    var response = await client.PostAsync($"{guid}/measures?token={swarmConfig.OmniaRestToken}", content);
 
                     if (!response.IsSuccessStatusCode)
                     {
-                        Logger.Warn($"Unable to send Measurement to OmniaServer. Status code: {response.StatusCode}, Content: {response.Content}");
+                        Logger.Warn($"Unable to send Measurement to OmniaServer. Status code: {response.StatusCode}, Content: {await response.Content.ReadAsStringAsync()}");
                         // A non-success status is reported as false, not as an exception, so
                         // callers must check the result.
                         return result = false;
@@ -82,11 +82,11 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Rest
 
                     StringContent content = new StringContent(JsonConvert.SerializeObject(measurement), Encoding.UTF8, "application/json");
 
-                    var response = await client.PostAsync($"{guid}/measures?token=123", content);
+                    var response = await client.PostAsync($"{guid}/measures?token={swarmConfig.OmniaRestToken}", content);
 
                     if (!response.IsSuccessStatusCode)
                     {
-                        Logger.Warn($"Unable to send Measurement to OmniaServer. Status code: {response.StatusCode}, Content: {response.Content}");
+                        Logger.Warn($"Unable to send Measurement to OmniaServer. Status code: {response.StatusCode}, Content: {await response.Content.ReadAsStringAsync()}");
                         return result = false;
                     }
 
@@ -120,11 +120,11 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Rest
 
                     StringContent content = new StringContent(JsonConvert.SerializeObject(omniaStatus), Encoding.UTF8, "application/json");
 
-                    var response = await client.PostAsync($"status?guid={guid}&token=123", content);
+                    var response = await client.PostAsync($"status?guid={guid}&token={swarmConfig.OmniaRestToken}", content);
 
                     if (!response.IsSuccessStatusCode)
                     {
-                        Logger.Warn($"Unable to send Detector status to OmniaServer. Status code: {response.StatusCode}, Content: {response.Content}");
+                        Logger.Warn($"Unable to send Detector status to OmniaServer. Status code: {response.StatusCode}, Content: {await response.Content.ReadAsStringAsync()}");
                         return result = false;
                     }
 
@@ -157,11 +157,11 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Rest
 
                     StringContent content = new StringContent(JsonConvert.SerializeObject(omniaStatus), Encoding.UTF8, "application/json");
 
-                    var response = await client.PostAsync($"status?guid={guid}&token=123", content);
+                    var response = await client.PostAsync($"status?guid={guid}&token={swarmConfig.OmniaRestToken}", content);
 
                     if (!response.IsSuccessStatusCode)
                     {
-                        Logger.Warn($"Unable to send Detectionunits status to OmniaServer. Status code: {response.StatusCode}, Content: {response.Content}");
+                        Logger.Warn($"Unable to send Detectionunits status to OmniaServer. Status code: {response.StatusCode}, Content: {await response.Content.ReadAsStringAsync()}");
                         return result = false;
                     }
 

@@ -61,12 +61,10 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Tasks {
 
                 Logger.Info($"Recovery Measure to insert: {measure.Count} - Recovery time: {getMeasureFrom}");
 
-                // AggregationTime sets the aggregation period for the recovered measures. A null
-                // result reaches the Count access on the next line before the null check and ends
-                // in the catch.
+                // AggregationTime sets the aggregation period for the recovered measures.
                 var measureToDelete = this.manageRecoveryMeasure.InsertMeasures(measure, this.recoveryConfig.AggregationTime)?.ToList();
 
-                Logger.Debug($"Measure to delete after task recovery: {measureToDelete.Count} ");
+                Logger.Debug($"Measure to delete after task recovery: {measureToDelete?.Count} ");
 
                 if (measureToDelete != null && measureToDelete.Count > 0) {
                     foreach (var item in measureToDelete) {
