@@ -7,5 +7,5 @@ command -v mosquitto >/dev/null || { apt-get update -qq && apt-get install -y -q
 (echo > /dev/tcp/127.0.0.1/1883) 2>/dev/null || mosquitto -d -p 1883
 dotnet build BackEnd.sln -v q --nologo
 (echo > /dev/tcp/127.0.0.1/5080) 2>/dev/null || nohup dotnet stubs/OmniaServer/bin/Debug/net10.0/OmniaServer.dll > omnia-server.log 2>&1 &
-cd 002_BraroroElvoviaTCOmniaSwarmAdapte
+cd Braroro.Elvovia.TC.Omnia.SwarmAdapter
 exec dotnet bin/Debug/net10.0/SwarmAdapter.dll --service=false
