@@ -53,31 +53,31 @@ namespace BackEnd.Tests
             await task.StartAsync(CancellationToken.None);
             var client = new MqttClientFactory().CreateMqttClient();
             await client.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", 1883).Build());
-            string Message(string line) => $"{{\"node\":{{\"id\":\"s2-node\",\"name\":\"S2\"}},\"crossingLineEvent\":{{\"lineId\":\"{line}\",\"lineName\":\"S2 line\",\"class\":\"Cars\",\"direction\":\"Out\",\"timestamp\":\"{DateTime.UtcNow:O}\"}}}}";
+            string Message(string line) => $"{{\"node\":{{\"id\":\"intake-node\",\"name\":\"Intake\"}},\"crossingLineEvent\":{{\"lineId\":\"{line}\",\"lineName\":\"intake line\",\"class\":\"Cars\",\"direction\":\"Out\",\"timestamp\":\"{DateTime.UtcNow:O}\"}}}}";
             var recovery = fixture.Resolve<IManageRecovery>();
             // A retained probe reaches the adapter once it has subscribed.
-            await client.PublishStringAsync("swarm/events", Message("s2-probe"), retain: true);
-            AdapterFixture.WaitFor(() => recovery.SelectMeasuresFrom(DateTime.UtcNow.AddMinutes(1)).Any(m => m.DetectorExsternalId == "s2-probe"));
+            await client.PublishStringAsync("swarm/events", Message("intake-probe"), retain: true);
+            AdapterFixture.WaitFor(() => recovery.SelectMeasuresFrom(DateTime.UtcNow.AddMinutes(1)).Any(m => m.DetectorExsternalId == "intake-probe"));
             await client.PublishStringAsync("swarm/events", string.Empty, retain: true);
 
             // Empty and non-JSON payloads are only logged; the messages are handled in order.
-            foreach (var payload in new[] { string.Empty, "not json", Message("s2-line") })
+            foreach (var payload in new[] { string.Empty, "not json", Message("intake-line") })
             {
                 await client.PublishStringAsync("swarm/events", payload);
             }
 
-            AdapterFixture.WaitFor(() => recovery.SelectMeasuresFrom(DateTime.UtcNow.AddMinutes(1)).Any(m => m.DetectorExsternalId == "s2-line"));
+            AdapterFixture.WaitFor(() => recovery.SelectMeasuresFrom(DateTime.UtcNow.AddMinutes(1)).Any(m => m.DetectorExsternalId == "intake-line"));
 
-            var buffered = fixture.Resolve<IManageMeasure>().SelectMeasuresToSend(60).Where(m => m.DetectorExsternalId == "s2-line").ToList();
+            var buffered = fixture.Resolve<IManageMeasure>().SelectMeasuresToSend(60).Where(m => m.DetectorExsternalId == "intake-line").ToList();
             var measure = Assert.Single(buffered);
-            Assert.Equal(("Cars", "Out", "s2-node", "S2"), (measure.Class, measure.Direction, measure.DetectioUnitExsternalId, measure.DetectioUnitDescription));
-            Assert.Single(recovery.SelectMeasuresFrom(DateTime.UtcNow.AddMinutes(1)), m => m.DetectorExsternalId == "s2-line");
+            Assert.Equal(("Cars", "Out", "intake-node", "Intake"), (measure.Class, measure.Direction, measure.DetectioUnitExsternalId, measure.DetectioUnitDescription));
+            Assert.Single(recovery.SelectMeasuresFrom(DateTime.UtcNow.AddMinutes(1)), m => m.DetectorExsternalId == "intake-line");
         }
 
         [Fact]
         public void TaskMeasure_PostsCountsPerDetectorAndClassThenStatus()
         {
-            var measures = new[] { ("s3-line-1", "Cars"), ("s3-line-1", "Cars"), ("s3-line-1", "Vans"), ("s3-line-2", "Vans") };
+            var measures = new[] { ("realtime-line-1", "Cars"), ("realtime-line-1", "Cars"), ("realtime-line-1", "Vans"), ("realtime-line-2", "Vans") };
             for (var i = 0; i < measures.Length; i++)
             {
                 Add(measures[i].Item1, measures[i].Item2, DateTime.UtcNow.AddMilliseconds(-1000 - i));
@@ -86,12 +86,12 @@ namespace BackEnd.Tests
             ((TaskMeasure)fixture.Resolve<IDependencyResolver>().ResolveAll<IHostedService>().Single(s => s is TaskMeasure)).SendMeasures();
 
             var recovery = fixture.Resolve<IManageRecovery>();
-            AdapterFixture.WaitFor(() => !recovery.SelectMeasuresFrom(DateTime.UtcNow.AddMinutes(1)).Any(m => m.DetectorExsternalId.StartsWith("s3-line")));
-            Assert.DoesNotContain(fixture.Resolve<IManageMeasure>().SelectMeasuresToSend(60), m => m.DetectorExsternalId.StartsWith("s3-line"));
+            AdapterFixture.WaitFor(() => !recovery.SelectMeasuresFrom(DateTime.UtcNow.AddMinutes(1)).Any(m => m.DetectorExsternalId.StartsWith("realtime-line")));
+            Assert.DoesNotContain(fixture.Resolve<IManageMeasure>().SelectMeasuresToSend(60), m => m.DetectorExsternalId.StartsWith("realtime-line"));
 
             var subSystemId = fixture.Resolve<IManageSubSystem>().GetOrAddSubSystem().SubSystemID;
             var classes = fixture.Resolve<IManageClass>().GetMeasureClasses().ToDictionary(c => c.ProgressID.ToString(), c => c.Description);
-            foreach (var (line, total, cars, vans) in new[] { ("s3-line-1", "3", "2", "1"), ("s3-line-2", "1", "0", "1") })
+            foreach (var (line, total, cars, vans) in new[] { ("realtime-line-1", "3", "2", "1"), ("realtime-line-2", "1", "0", "1") })
             {
                 var detector = fixture.Resolve<IDAOAsset>().SelectDetector(line, subSystemId);
                 Assert.NotNull(fixture.Resolve<IDAOClass>().SelectDetectorParameter(detector.Id, 100));
@@ -111,7 +111,7 @@ namespace BackEnd.Tests
         {
             var config = fixture.Resolve<ISwarmConfig>();
             var endpoint = config.OmniaRestEndpoint;
-            var measure = Add("s3-failed-line", "Cars", DateTime.UtcNow.AddSeconds(-1));
+            var measure = Add("failed-line", "Cars", DateTime.UtcNow.AddSeconds(-1));
             try
             {
                 config.OmniaRestEndpoint = "http://127.0.0.1:9/api/";
@@ -134,10 +134,10 @@ namespace BackEnd.Tests
             var token = config.OmniaRestToken;
             try
             {
-                config.OmniaRestToken = "s4-token";
+                config.OmniaRestToken = "status-token";
                 foreach (var isUp in new[] { true, true, false, false, true })
                 {
-                    manageStatus.InsertOrUpdateDetectorStatus("s4-detector", isUp);
+                    manageStatus.InsertOrUpdateDetectorStatus("status-detector", isUp);
                 }
             }
             finally
@@ -145,7 +145,7 @@ namespace BackEnd.Tests
                 config.OmniaRestToken = token;
             }
 
-            var posted = AdapterFixture.Requests("status?guid=s4-detector&token=s4-token").Select(r => r.Contains("\"UP\"") ? "UP" : "DOWN");
+            var posted = AdapterFixture.Requests("status?guid=status-detector&token=status-token").Select(r => r.Contains("\"UP\"") ? "UP" : "DOWN");
             Assert.Equal(new[] { "UP", "DOWN", "UP" }, posted);
         }
 
@@ -170,16 +170,16 @@ namespace BackEnd.Tests
             var slotEnd = DateTime.UtcNow.AddMinutes(-10).RoundUpDate(60);
             foreach (var seconds in new[] { -50, -40, -30, 10 })
             {
-                Add("s5-line", "Cars", slotEnd.AddSeconds(seconds));
+                Add("recovery-line", "Cars", slotEnd.AddSeconds(seconds));
             }
 
             fixture.Resolve<TaskMeasureRecoveryTick>().Tick();
 
-            var detector = fixture.Resolve<IDAOAsset>().SelectDetector("s5-line", fixture.Resolve<IManageSubSystem>().GetOrAddSubSystem().SubSystemID);
+            var detector = fixture.Resolve<IDAOAsset>().SelectDetector("recovery-line", fixture.Resolve<IManageSubSystem>().GetOrAddSubSystem().SubSystemID);
             var volumes = AdapterFixture.Requests($"/api/detectors/{detector.GUID}/measures").Where(r => r.Contains("VOLUME")).Select(r => JsonConvert.DeserializeObject<Measurement>(r.Substring(r.IndexOf('{'))).Measures.Single())
                 .ToDictionary(m => m.MeasureTimeUTC, m => m.Sensors.Single().Data.Single(d => d.Key == "VOLUME").Value);
             Assert.Equal(new[] { ($"{slotEnd:s}Z", "3"), ($"{slotEnd.AddMinutes(1):s}Z", "1") }, volumes.Select(v => (v.Key, v.Value)).OrderBy(v => v.Key));
-            Assert.DoesNotContain(fixture.Resolve<IManageRecovery>().SelectMeasuresFrom(DateTime.UtcNow), m => m.DetectorExsternalId == "s5-line");
+            Assert.DoesNotContain(fixture.Resolve<IManageRecovery>().SelectMeasuresFrom(DateTime.UtcNow), m => m.DetectorExsternalId == "recovery-line");
         }
 
         [Fact]
