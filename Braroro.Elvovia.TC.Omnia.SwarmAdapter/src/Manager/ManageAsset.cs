@@ -17,7 +17,7 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
     /// </summary>
     public class ManageAsset : IManageAsset
     {
-        private static readonly object myLock = new object();
+        private static readonly object assetLock = new object();
         private readonly ISwarmConfig swarmConfig;
         private readonly IItemsMapperConfig itemsMapperConfig;
         private readonly IDAOAsset daoAsset;
@@ -36,7 +36,7 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
         {
             // The emptiness check is made inside the lock, so a caller that waited for another
             // one's load finds the cache filled and does not load it again.
-            lock (myLock)
+            lock (assetLock)
             {
                 if (detectionUnits == null || detectionUnits.Count == 0)
                 {
@@ -96,7 +96,7 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
         {
             DetectionUnit? unit = null;
 
-            lock (myLock)
+            lock (assetLock)
             {
                 try
                 {
@@ -212,7 +212,7 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
         {
             Detector? detector = null;
 
-            lock (myLock)
+            lock (assetLock)
             {
                 try
                 {

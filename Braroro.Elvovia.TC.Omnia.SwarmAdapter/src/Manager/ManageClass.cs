@@ -128,9 +128,9 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
             }
           }
         }
-        catch (Exception p)
+        catch (Exception e)
         {
-          Logger.Warn($"Error on Get Or Add MeasureClass. Description: {description} - ParameterID: {parameterID} - SubSystemID: {subSystemID}", p);
+          Logger.Warn($"Error on Get Or Add MeasureClass. Description: {description} - ParameterID: {parameterID} - SubSystemID: {subSystemID}", e);
         }
       }
 
@@ -165,9 +165,9 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
             }
           }
         }
-        catch (Exception p)
+        catch (Exception e)
         {
-          Logger.Warn($"Error on Get Or Add Parameter. ParameterID = {parameterID} - SubSystemID = {subSystemID}", p);
+          Logger.Warn($"Error on Get Or Add Parameter. ParameterID = {parameterID} - SubSystemID = {subSystemID}", e);
         }
       }
 

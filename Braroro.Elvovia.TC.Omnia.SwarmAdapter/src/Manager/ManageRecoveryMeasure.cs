@@ -69,11 +69,11 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
                 var detectorExternalID = byExternalID.Key;
                 var measuresForDetector = byExternalID.ToList();
                 SL.Logger.Debug($"Insert recovery measure on DetectorExternaID \"{detectorExternalID}\". Measures: {measuresForDetector.Count}");
-                MeasureDto accessMeasure = measuresForDetector.FirstOrDefault();
-                if (accessMeasure != null)
+                MeasureDto firstMeasure = measuresForDetector.FirstOrDefault();
+                if (firstMeasure != null)
                 {
-                    Detector detector = manageAsset.GetOrAddDetector(accessMeasure.DetectioUnitExsternalId, accessMeasure.DetectioUnitDescription,
-                        accessMeasure.DetectorExsternalId, detectorExternalID, subSystem.SubSystemID);
+                    Detector detector = manageAsset.GetOrAddDetector(firstMeasure.DetectioUnitExsternalId, firstMeasure.DetectioUnitDescription,
+                        firstMeasure.DetectorExsternalId, detectorExternalID, subSystem.SubSystemID);
 
                     if (detector == null)
                     {
@@ -178,14 +178,14 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
         {
             if (countAggregateMeasuresForTm.ContainsKey(detector.DetectorID))
             {
-                Task<bool> t1 = InsertTmDetectorMeasuresAsync(detector, measureTime);
-                Task<bool> t2 = InsertCdDetectorMeasuresAsync(detector, measureTime);
-                Task.WaitAll(t1, t2);
+                Task<bool> resultTm = InsertTmDetectorMeasuresAsync(detector, measureTime);
+                Task<bool> resultCd = InsertCdDetectorMeasuresAsync(detector, measureTime);
+                Task.WaitAll(resultTm, resultCd);
 
                 // A slot counts as delivered only when both the volume post and the class post
                 // report success; if either returns false, none of the slot's records are
                 // returned.
-                return t1.Result && t2.Result;
+                return resultTm.Result && resultCd.Result;
             }
             return false;
         }

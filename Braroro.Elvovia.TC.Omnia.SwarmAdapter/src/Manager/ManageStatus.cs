@@ -210,23 +210,23 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
         /// This blocks the calling thread until the post completes, and it runs while statusLock is
         /// held.
         /// </summary>
-        private OmniaStatus InsertAssetOmniaStatus(string detectorGuid, bool isUp, AssetType assetType)
+        private OmniaStatus InsertAssetOmniaStatus(string assetGuid, bool isUp, AssetType assetType)
         {
             // Both branches map isUp the same way, so the DOWN default only remains for an asset
             // type outside the switch.
-            AssetStatusEnum detectorStatusEnum = AssetStatusEnum.DOWN;
+            AssetStatusEnum assetStatus = AssetStatusEnum.DOWN;
             switch (assetType)
             {
                 case AssetType.DetectionUnit:
-                    detectorStatusEnum = isUp ? AssetStatusEnum.UP : AssetStatusEnum.DOWN;
+                    assetStatus = isUp ? AssetStatusEnum.UP : AssetStatusEnum.DOWN;
                     break;
                 case AssetType.Detector:
-                    detectorStatusEnum = isUp ? AssetStatusEnum.UP : AssetStatusEnum.DOWN;
+                    assetStatus = isUp ? AssetStatusEnum.UP : AssetStatusEnum.DOWN;
                     break;
             }
 
-            OmniaStatus omniaStatus = GetOmniaStatus(detectorGuid, detectorStatusEnum);
-            Task<bool> task = InsertAssetStatusAsync(detectorGuid, omniaStatus, assetType);
+            OmniaStatus omniaStatus = GetOmniaStatus(assetGuid, assetStatus);
+            Task<bool> task = InsertAssetStatusAsync(assetGuid, omniaStatus, assetType);
             // Wait wraps a failure from the REST client in an AggregateException, which the
             // callers catch and log.
             task.Wait();

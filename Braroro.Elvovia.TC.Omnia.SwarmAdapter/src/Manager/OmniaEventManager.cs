@@ -73,9 +73,7 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
         /// </summary>
         public Event FindEventOnOmnia(SwarmEvent swarmEvent)
         {
-            EventCollection findedEvents = null;
-
-            findedEvents = eventRestClient.Get(swarmEvent.EventCode);
+            EventCollection findedEvents = eventRestClient.Get(swarmEvent.EventCode);
 
             if (findedEvents == null || findedEvents.Events == null || findedEvents.Events.Count == 0)
             {
@@ -95,8 +93,6 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Manager
         /// </summary>
         private Event MapSwarmEventToOmniaEvent(SwarmEvent swarmEvent)
         {
-            string message = String.Empty;
-
             Event omniaEvent = null;
             try
             {

@@ -190,11 +190,9 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Mapper
 
             if (endTime.HasValue && startDate >= endTime.Value) status = "T";
 
-            // The ToString and ToUpper calls do not change the result, since status is already one
-            // of the upper-case literals.
             return new OmniaServer.DataLayer.V4.Events.Status()
             {
-                Id = status.ToString().ToUpper()
+                Id = status
             };
         }
 

@@ -51,11 +51,11 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Rest
                         Logger.Warn($"Unable to send Measurement to OmniaServer. Status code: {response.StatusCode}, Content: {await response.Content.ReadAsStringAsync()}");
                         // A non-success status is reported as false, not as an exception, so
                         // callers must check the result.
-                        return result = false;
+                        return false;
                     }
 
                     Logger.Debug("Measurement sended to OmniaServer. DetectionUnit guid = " + guid);
-                    return result = true;
+                    return true;
 
                 }
             }
@@ -87,11 +87,11 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Rest
                     if (!response.IsSuccessStatusCode)
                     {
                         Logger.Warn($"Unable to send Measurement to OmniaServer. Status code: {response.StatusCode}, Content: {await response.Content.ReadAsStringAsync()}");
-                        return result = false;
+                        return false;
                     }
 
                     Logger.Debug("Measurement sended to OmniaServer. DetectionUnit guid = " + guid);
-                    return result = true;
+                    return true;
 
                 }
             }
@@ -125,11 +125,11 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Rest
                     if (!response.IsSuccessStatusCode)
                     {
                         Logger.Warn($"Unable to send Detector status to OmniaServer. Status code: {response.StatusCode}, Content: {await response.Content.ReadAsStringAsync()}");
-                        return result = false;
+                        return false;
                     }
 
                     Logger.Debug("Detector status sent to OmniaServer. DetectionUnit guid = " + guid);
-                    return result = true;
+                    return true;
 
                 }
             }
@@ -162,11 +162,11 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Rest
                     if (!response.IsSuccessStatusCode)
                     {
                         Logger.Warn($"Unable to send Detectionunits status to OmniaServer. Status code: {response.StatusCode}, Content: {await response.Content.ReadAsStringAsync()}");
-                        return result = false;
+                        return false;
                     }
 
                     Logger.Debug("Detectionunits status sent to OmniaServer. DetectionUnit guid = " + guid);
-                    return result = true;
+                    return true;
 
                 }
             }

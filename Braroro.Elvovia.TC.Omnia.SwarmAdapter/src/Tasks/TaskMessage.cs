@@ -29,11 +29,11 @@ namespace Braroro.Elvovia.TC.Omnia.SwarmAdapter.Tasks
         private readonly IManageMeasure manageMeasure;
         private readonly IMapperResolver mapper;
         private readonly ISwarmEventManager swarmEventManager;
-        public TaskMessage(IMessageBroker messageBroker, ITaskMessageConfig swarmAdapterConfig, IJsonSerializer jsonSerializer, IMapperResolver mapper, IManageRecovery recovery, IManageMeasure manageMeasure, ISwarmEventManager swarmEventManager)
+        public TaskMessage(IMessageBroker messageBroker, ITaskMessageConfig taskMessageConfig, IJsonSerializer jsonSerializer, IMapperResolver mapper, IManageRecovery recovery, IManageMeasure manageMeasure, ISwarmEventManager swarmEventManager)
         {
             this.recovery = recovery ?? throw new ArgumentNullException(nameof(recovery));
             this.messageBroker = messageBroker ?? throw new ArgumentNullException(nameof(messageBroker));
-            this.taskMessageConfig = swarmAdapterConfig ?? throw new ArgumentNullException(nameof(swarmAdapterConfig));
+            this.taskMessageConfig = taskMessageConfig ?? throw new ArgumentNullException(nameof(taskMessageConfig));
             this.jsonSerializer = jsonSerializer ?? throw new ArgumentNullException(nameof(jsonSerializer));
             this.mapper = mapper ?? throw new ArgumentNullException(nameof(mapper));
             this.manageMeasure = manageMeasure ?? throw new ArgumentNullException(nameof(manageMeasure));
